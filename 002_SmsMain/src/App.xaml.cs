@@ -13,7 +13,7 @@ namespace SmsMain {
         public App()
         {
             this.Startup += App_Startup;
-            this.isAgress = ConnectDatabase.IniReadValue("CONFIG", "是否同意金天鹅短信协议");
+            this.isAgress = ConnectDatabaseService.IniReadValue("CONFIG", "是否同意金天鹅短信协议");
 
             // Only the exact value "是" opens the main window; any other value opens the agreement
             // window.

@@ -14,4 +14,5 @@ namespace SmsMain.Annotations {
     /// </summary>
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter, Inherited = true)]
     public sealed class RazorSectionAttribute : Attribute{}
+    public class PathReferenceAttribute : Attribute {}
 }
