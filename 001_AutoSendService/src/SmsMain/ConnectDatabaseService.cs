@@ -17,7 +17,7 @@ namespace SmsMain
         /// <summary>
         /// hosts.ini must sit in the same folder as the service executable.
         /// </summary>
-        private static readonly string Path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "hosts.ini";
+        private static readonly string Path = System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "hosts.ini");
         private static string psd = "";
         private static int ll_len = 8;
         public static string Myconnectionstring;
