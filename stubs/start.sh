@@ -22,7 +22,7 @@ fi
 dotnet build -v q --nologo "$service/AutoSendService.csproj" >/dev/null
 dotnet build -v q --nologo "$stubs/SqlServer/SqlServer.csproj" >/dev/null
 mkdir -p "$run"
-rm -f "$run/sms.db"
+rm -f "$run/sms.db" "$run/outbox.txt"
 cp "$service"/bin/Debug/net48/* "$run"/
 gcc -shared -fPIC -o "$run/libkernel32.so" "$stubs/kernel32.c"
 gcc -shared -fPIC -o "$run/EUCPComm.dll" "$stubs/EUCPComm.c"
