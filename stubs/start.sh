@@ -3,7 +3,7 @@
 # stand-in and the two native stand-ins, lays them out in a run folder (RUN_DIR, default
 # stubs/run) beside the service's hosts.ini, makes a fresh database there from schema.sql and DATA
 # (default stubs/sample.sql), then starts the stand-in on the port of hosts.ini and the service
-# under mono-service. FAKE_START="YYYY-MM-DD hh:mm:ss" starts both under faketime's clock there.
+# under mono-service. FAKE_START="YYYY-MM-DD hh:mm:ss" starts both on libfaketime's clock there.
 # `bash stubs/start.sh stop` stops both.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
@@ -28,7 +28,7 @@ gcc -shared -fPIC -o "$run/libkernel32.so" "$stubs/kernel32.c"
 gcc -shared -fPIC -o "$run/EUCPComm.dll" "$stubs/EUCPComm.c"
 export SMS_OUTBOX=${SMS_OUTBOX:-$run/outbox.txt}
 fake=()
-[ -z "$FAKE_START" ] || fake=(faketime -f "@$FAKE_START")
+[ -z "$FAKE_START" ] || fake=(env FAKETIME="@$FAKE_START" LD_PRELOAD="$(ls /usr/lib/*/faketime/libfaketime.so.1)")
 port=$(tr -d '\r' <"$run/hosts.ini" | sed -n 's/^servername *= *[^,]*,\([0-9]*\).*/\1/p')
 setsid "${fake[@]}" dotnet "$stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" "$port" "$run/sms.db" \
   "$service/schema.sql" "${DATA:-$stubs/sample.sql}" >"$run/sqlserver.log" 2>&1 </dev/null &

@@ -507,7 +507,7 @@ namespace SmsMain
                             }
                         }
                         command.Parameters.Clear();
-                        command.CommandText = "insert into SMS_QUEUE(SMST_ID,SMSQ_TEL,SMSQ_CONTENT,SMSQ_SEGMENTATION_THRESHOLD,SMSQ_UNIT,SMSQ_TIME,SMSQ_TIMES,SMSQ_STATUS) values(9,@tel,@content,69,@unit,@time,0,0)";
+                        command.CommandText = "insert into SMS_QUEUE(SMST_ID,SMSQ_TEL,SMSQ_CONTENT,SMSQ_SEGMENTATION_THRESHOLD,SMSQ_UNIT,SMSQ_TIME,SMSQ_TIMES,SMSQ_STATUS) values(8,@tel,@content,69,@unit,@time,0,0)";
                         // boss_Tel comes from SMST_TEL on the template row.
                         command.Parameters.AddWithValue("@tel", boss_Tel ?? "");
                         command.Parameters.AddWithValue("@content", str1);

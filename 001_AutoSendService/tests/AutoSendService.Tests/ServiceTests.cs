@@ -40,6 +40,51 @@ insert into sms_templet (SMST_ID, SMST_CODE, SMST_ISSEND, SMST_TIMES) values (1,
             Assert.Equal(new[] { "TEST-SERIAL\t13800000001\t5\tsent" }, File.ReadAllLines(Path.Combine(run, "outbox.txt")));
         }
 
+        private const string TenOClock = "2026-12-14 09:59:55";
+        private const string Birthday = @"
+update sms_templet set SMST_BLESS_CONTENT = 'Dear &, happy birthday from &!',
+    SMST_DATARESOURCE = 'select ''Li'' as name, ''13900000001'' as phone union all select ''Wang'', ''13900000002''' where SMST_ID = 9;
+insert into sms_datasource_field (smst_id, sdf_name, sdf_order) values (9, 'hotelName', 2), (9, 'name', 1);
+";
+
+        [Fact]
+        public void TenOClockJobsQueueGreetingsAndReportAndSendThem()
+        {
+            var rows = Run(Setup + Birthday + @"
+update sms_templet set SMST_ISSEND = 1;
+update sms_templet set SMST_TEL = '13700000000', SMST_BLESS_CONTENT = 'Other &, AA &, AB &, R &.',
+    SMST_DATARESOURCE = 'select column1 as sign, 0 as a, 0 as b, 0 as c, 0 as d, column2 as amount
+        from (values (''L'', 10), (''M'', 20), (''N'', 30), (''O'', 40), (''AA'', 120), (''AB'', 5.5), (''R'', 300))' where SMST_ID = 8;
+insert into sms_datasource_field (smst_id, sdf_name, sdf_order) values (8, 'other', 1), (8, 'AA', 2), (8, 'AB', 3), (8, 'R', 4);
+", TenOClock, table => table.Rows.Count == 3 && table.Rows.Cast<DataRow>().All(row => row["SMSQ_STATUS"].ToString() == "1"));
+
+            Assert.Equal(new[]
+            {
+                "9 13900000001 Dear Li, happy birthday from Test Hotel!",
+                "9 13900000002 Dear Wang, happy birthday from Test Hotel!",
+                "8 13700000000 Other 100, AA -120, AB -5.5, R 300.",
+            }, rows.Rows.Cast<DataRow>().Select(row => row["SMST_ID"] + " " + row["SMSQ_TEL"] + " " + row["SMSQ_CONTENT"]));
+            Assert.Equal(new[]
+            {
+                "TEST-SERIAL\t13900000001\t5\tDear Li, happy birthday from Test Hotel!",
+                "TEST-SERIAL\t13900000002\t5\tDear Wang, happy birthday from Test Hotel!",
+                "TEST-SERIAL\t13700000000\t5\tOther 100, AA -120, AB -5.5, R 300.",
+            }, File.ReadAllLines(Path.Combine(run, "outbox.txt")));
+        }
+
+        [Fact]
+        public void TenOClockJobsQueueNothingWithTheirFlagOffOrAnEmptySummary()
+        {
+            var rows = Run(Setup + Birthday + @"
+update sms_templet set SMST_ISSEND = 1, SMST_TEL = '13700000000', SMST_BLESS_CONTENT = 'Income &',
+    SMST_DATARESOURCE = 'select ''L'' as sign, 0, 0, 0, 0, 10 as amount where 0' where SMST_ID = 8;
+insert into sms_datasource_field (smst_id, sdf_name, sdf_order) values (8, 'other', 1);
+" + Queue + "(1, '13800000001', 'after the 10:00 jobs', 69, '2000/01/01 00:00:00', 0);",
+                TenOClock, table => table.Rows[0]["SMSQ_STATUS"].ToString() == "1");
+
+            Assert.Equal(1, rows.Rows.Count);
+        }
+
         /// <summary>
         /// Starts the stand-in and the service on DATA, polls sms_queue until done holds (two
         /// minutes at most), and stops both.
@@ -64,7 +109,7 @@ insert into sms_templet (SMST_ID, SMST_CODE, SMST_ISSEND, SMST_TIMES) values (1,
                 {
                     Thread.Sleep(1000);
                     var table = new DataTable();
-                    new SqlDataAdapter("select * from sms_queue order by SMSQ_ID", $"server={server};database=sms;uid=sa;pwd=;").Fill(table);
+                    new SqlDataAdapter("select * from sms_queue order by SMSQ_ID", $"server={server};database=sms;uid=sa;pwd=;pooling=false").Fill(table);
                     if (done(table))
                         return table;
                 }
