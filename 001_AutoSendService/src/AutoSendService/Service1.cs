@@ -60,8 +60,7 @@ namespace AutoSendService
             while (Flag)
             {
                 // Retries the connection every 10 seconds until it opens. The register mark and
-                // hotel name are read only once, on the first success, and are then reused for the
-                // life of the thread.
+                // hotel name are read on each success, and are then reused until a pass fails.
                 while (!isSelect)
                 {
                     if (ConnectDatabaseService.ConnectMySql())
@@ -93,7 +92,9 @@ namespace AutoSendService
                 }
                 catch (Exception)
                 {
-                    throw;
+                    // A failed pass, such as a dropped connection or a failed query, connects again.
+                    ConnectDatabaseService.mySqlConnection.Close();
+                    isSelect = false;
                 }
             }
 

@@ -293,9 +293,12 @@ namespace SmsMain
                 _b = true;
             }
             // Fires only during the minute 10:00. _b stops a second run from the 5-second loop
-            // within that same minute.
+            // within that same minute. The day is marked done before any query runs, so a failure
+            // partway still counts as today's run.
             if (time.Hour == 10 && time.Minute == 0 && _b == true)//避免重复,在指定的时间发送
             {
+                _b = false;
+                _day = time.Day;
                 // Field names, taken in sdf_order order, supply the values that fill the template
                 // gaps one by one.
                 Adapter = new SqlDataAdapter("SELECT sdf_name FROM sms_datasource_field where smst_id = 9 and sdf_valid = 1 order by sdf_order", mySqlConnection);
@@ -380,8 +383,6 @@ namespace SmsMain
                             command.Parameters.Clear();
                         }
                 }
-                _b = false;
-                _day = time.Day;
 
             }
 

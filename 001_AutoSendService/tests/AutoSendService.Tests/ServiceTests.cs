@@ -43,20 +43,26 @@ insert into sms_templet (SMST_ID, SMST_CODE, SMST_ISSEND, SMST_TIMES) values (1,
         private const string TenOClock = "2026-12-14 09:59:55";
         private const string Birthday = @"
 update sms_templet set SMST_BLESS_CONTENT = 'Dear &, happy birthday from &!',
-    SMST_DATARESOURCE = 'select ''Li'' as name, ''13900000001'' as phone union all select ''Wang'', ''13900000002''' where SMST_ID = 9;
+    SMST_DATARESOURCE = 'select ''Li'' as name, ''13900000001'' as phone union all select ''Wang'', ''13900000002''
+        union all select ''Zhao'', ''13900000003 13900000004''' where SMST_ID = 9;
 insert into sms_datasource_field (smst_id, sdf_name, sdf_order) values (9, 'hotelName', 2), (9, 'name', 1);
 ";
 
         [Fact]
         public void TenOClockJobsQueueGreetingsAndReportAndSendThem()
         {
+            // As SQL Server refuses more than SMSQ_TEL's 20 characters, the stand-in refuses Zhao's
+            // greeting. That pass fails after two greetings are queued; the service must go on,
+            // queue neither of them again, and send them and the report.
             var rows = Run(Setup + Birthday + @"
+create trigger tel_length before insert on sms_queue when length(new.SMSQ_TEL) > 20
+begin select raise(abort, 'String or binary data would be truncated.'); end;
 update sms_templet set SMST_ISSEND = 1;
 update sms_templet set SMST_TEL = '13700000000', SMST_BLESS_CONTENT = 'Other &, AA &, AB &, R &.',
     SMST_DATARESOURCE = 'select column1 as sign, 0 as a, 0 as b, 0 as c, 0 as d, column2 as amount
         from (values (''L'', 10), (''M'', 20), (''N'', 30), (''O'', 40), (''AA'', 120), (''AB'', 5.5), (''R'', 300))' where SMST_ID = 8;
 insert into sms_datasource_field (smst_id, sdf_name, sdf_order) values (8, 'other', 1), (8, 'AA', 2), (8, 'AB', 3), (8, 'R', 4);
-", TenOClock, table => table.Rows.Count == 3 && table.Rows.Cast<DataRow>().All(row => row["SMSQ_STATUS"].ToString() == "1"));
+", TenOClock, table => table.Rows.Count >= 3 && table.Rows.Cast<DataRow>().All(row => row["SMSQ_STATUS"].ToString() == "1"));
 
             Assert.Equal(new[]
             {
