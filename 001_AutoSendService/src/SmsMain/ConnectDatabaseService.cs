@@ -239,7 +239,7 @@ namespace SmsMain
                                 command.Parameters.AddWithValue("@id", smsq_id);
                                 command.ExecuteNonQuery();
                             }
-                            else if (int.Parse(smsq_times) == int.Parse(smt_times) - 1)
+                            else if (int.Parse(smsq_times) == Math.Min(int.Parse(smt_times), 10) - 1)
                             {
                                 command.CommandText = "update sms_queue set SMSQ_TIMES=SMSQ_TIMES + 1,SMSQ_STATUS = 2  where  smsq_id = @id";
                                 command.Parameters.AddWithValue("@id", smsq_id);
