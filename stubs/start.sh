@@ -7,7 +7,7 @@
 # `bash stubs/start.sh stop` stops both.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
-service=$stubs/../001_AutoSendService/src/AutoSendService
+service=$stubs/../src/AutoSendService
 run=${RUN_DIR:-$stubs/run}
 if [ "$1" = stop ]; then
   service_pid=$(cat "$run/service.lock" 2>/dev/null || true)

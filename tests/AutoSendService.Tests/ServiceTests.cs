@@ -15,7 +15,7 @@ namespace AutoSendService.Tests
     /// </summary>
     public class ServiceTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../.."));
+        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         private const string Setup = @"
 insert into hotels (hname, hoteldm) values ('Test Hotel', 'T01');
 insert into SMS_RegisterInformation (smsr_serial) values ('TEST-SERIAL');
