@@ -109,7 +109,7 @@ namespace SmsMain
                 {
                     // Drops the block just read. When exactly 8 digits remain, this yields an
                     // empty string and ends the loop.
-                    as_StrToDecrypt = as_StrToDecrypt.Substring(ll_len, as_StrToDecrypt.Length - 8);
+                    as_StrToDecrypt = as_StrToDecrypt.Substring(ll_len, as_StrToDecrypt.Length - ll_len);
                 }
                 catch (Exception)
                 {
@@ -180,7 +180,7 @@ namespace SmsMain
             var dt = _dataSet.Tables["SMS_RegisterInformation"];
             if (dt != null && dt.Rows.Count != 0)
             {
-                RegisterMark = dt.Columns[0].Table.Rows[0].ItemArray.GetValue(1).ToString();
+                RegisterMark = dt.Rows[0].ItemArray.GetValue(1).ToString();
                 return RegisterMark;
             }
             return null;
@@ -468,7 +468,7 @@ namespace SmsMain
                                 // "other" is the sum of column index 5 over rows whose sign is L,
                                 // M, N or O.
                                 var row = dt2.Select("sign in('L','M','N','O')");
-                                var price = new decimal(0);
+                                var price = 0m;
                                 for (var j = 0; j < row.Count(); j++)
                                 {                                    
                                     // Column index 5 of the summary query must hold the amount.
@@ -478,7 +478,7 @@ namespace SmsMain
                             }
                             else if (str == "AA" || str == "AB")
                             {
-                                var price1 = new decimal(0);
+                                var price1 = 0m;
                                 var row1 = dt2.Select(string.Format("sign='{0}'", str));
                                 // AA and AB are reported negated, so 120 becomes -120. Only the
                                 // first matching row is used, and no match throws.
