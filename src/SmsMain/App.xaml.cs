@@ -8,16 +8,16 @@ namespace SmsMain {
         /// Kept in a field so the named mutex stays owned while the app runs.
         /// </summary>
         Mutex mutex;
-        string isAgress;
+        string isAgreed;
 
         public App()
         {
             this.Startup += App_Startup;
-            this.isAgress = ConnectDatabaseService.IniReadValue("CONFIG", "是否同意金天鹅短信协议");
+            this.isAgreed = ConnectDatabaseService.IniReadValue("CONFIG", "是否同意金天鹅短信协议");
 
             // Only the exact value "是" opens the main window; any other value opens the agreement
             // window.
-            if (this.isAgress == "是")
+            if (this.isAgreed == "是")
             {
                 Application.Current.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
             }

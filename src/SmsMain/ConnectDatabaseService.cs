@@ -34,7 +34,7 @@ namespace SmsMain
         public static string RegisterMark;
         private static DataSet _dataSet;
         private static int _day;
-        private static bool _b = true;
+        private static bool _bBirthday = true;
         public static string Datasource;
         public static string Templet;
         public static string contentbir;
@@ -116,7 +116,7 @@ namespace SmsMain
                     as_StrToDecrypt = "";
                 }
                 // The (char) cast keeps only the low 16 bits of the result.
-                ll_Temp = Convert.ToInt64(Of_mlut(ll_Temp, 8.6796650e6, 29982401));
+                ll_Temp = Convert.ToInt64(Of_ModPow(ll_Temp, 8.6796650e6, 29982401));
                 ls_Decrypted += (char)ll_Temp;
             }
             return ls_Decrypted;
@@ -128,7 +128,7 @@ namespace SmsMain
         /// adbl_m. adbl_p must be a whole number. After reduction, products stay below 29982401² ≈
         /// 9.0e14. That is under 2^53, so double arithmetic stays exact.
         /// </summary>
-        private static double Of_mlut(long adbl_x, double adbl_p, double adbl_m)
+        private static double Of_ModPow(long adbl_x, double adbl_p, double adbl_m)
         {
             double adbl_r = 1;
             while (adbl_p > 0)
@@ -290,14 +290,14 @@ namespace SmsMain
             // Re-arms the send once the day of the month changes.
             if (_day != time.Day)
             {
-                _b = true;
+                _bBirthday = true;
             }
-            // Fires only during the minute 10:00. _b stops a second run from the 5-second loop
-            // within that same minute. The day is marked done before any query runs, so a failure
-            // partway still counts as today's run.
-            if (time.Hour == 10 && time.Minute == 0 && _b == true)//避免重复,在指定的时间发送
+            // Fires only during the minute 10:00. _bBirthday stops a second run from the 5-second
+            // loop within that same minute. The day is marked done before any query runs, so a
+            // failure partway still counts as today's run.
+            if (time.Hour == 10 && time.Minute == 0 && _bBirthday == true)//避免重复,在指定的时间发送
             {
-                _b = false;
+                _bBirthday = false;
                 _day = time.Day;
                 // Field names, taken in sdf_order order, supply the values that fill the template
                 // gaps one by one.
@@ -357,18 +357,18 @@ namespace SmsMain
                             // the k-th piece. Example: "Dear &, from &!" with values Li and Hotel
                             // gives "Dear Li, from Hotel!". Extra values are dropped, and pieces
                             // without a value stay bare.
-                            var dd = Templet.Split('&');
-                            var ss = "";
-                            for (var k = 0; k < dd.Count(); k++)
+                            var pieces = Templet.Split('&');
+                            var content = "";
+                            for (var k = 0; k < pieces.Count(); k++)
                             {
                                 if (strings.Count > k)
                                 {
-                                    contentbir = dd[k] + strings[k];
-                                    ss += contentbir;
+                                    contentbir = pieces[k] + strings[k];
+                                    content += contentbir;
                                 }
                                 else
                                 {
-                                    ss += dd[k];
+                                    content += pieces[k];
                                 }
                             }
                             command.Parameters.Clear();
@@ -376,7 +376,7 @@ namespace SmsMain
                             // GetQueueMessage picks it up once that time has passed.
                             command.CommandText = "insert into SMS_QUEUE(SMST_ID,SMSQ_TEL,SMSQ_CONTENT,SMSQ_SEGMENTATION_THRESHOLD,SMSQ_UNIT,SMSQ_TIME,SMSQ_TIMES,SMSQ_STATUS) values(9,@tel,@content,69,@unit,@time,0,0)";
                             command.Parameters.AddWithValue("@tel", telphone);
-                            command.Parameters.AddWithValue("@content", ss);
+                            command.Parameters.AddWithValue("@content", content);
                             command.Parameters.AddWithValue("@unit", hotelname ?? "");
                             command.Parameters.AddWithValue("@time", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                             command.ExecuteNonQuery();
@@ -493,25 +493,25 @@ namespace SmsMain
                                 strings.Add(row2[0].ItemArray[5].ToString());
                             }
                         }
-                        var variable = Templet_manager.Split('&');
-                        var str1 = "";
-                        for (var i = 0; i < variable.Count(); i++)
+                        var pieces = Templet_manager.Split('&');
+                        var content = "";
+                        for (var i = 0; i < pieces.Count(); i++)
                         {
                             if (strings.Count > i)
                             {
-                                contentbir = variable[i] + strings[i];
-                                str1 += contentbir;
+                                contentbir = pieces[i] + strings[i];
+                                content += contentbir;
                             }
                             else
                             {
-                                str1 += variable[i];
+                                content += pieces[i];
                             }
                         }
                         command.Parameters.Clear();
                         command.CommandText = "insert into SMS_QUEUE(SMST_ID,SMSQ_TEL,SMSQ_CONTENT,SMSQ_SEGMENTATION_THRESHOLD,SMSQ_UNIT,SMSQ_TIME,SMSQ_TIMES,SMSQ_STATUS) values(8,@tel,@content,69,@unit,@time,0,0)";
                         // boss_Tel comes from SMST_TEL on the template row.
                         command.Parameters.AddWithValue("@tel", boss_Tel ?? "");
-                        command.Parameters.AddWithValue("@content", str1);
+                        command.Parameters.AddWithValue("@content", content);
                         command.Parameters.AddWithValue("@unit", hotelname ?? "");
                         command.Parameters.AddWithValue("@time", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                         command.ExecuteNonQuery();
